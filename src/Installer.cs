@@ -88,8 +88,13 @@ namespace LingDa.Installer
 
         private void Step(string stage, int percent)
         {
-            if (_cancelled) throw new OperationCanceledException("安装已取消。");
+            ThrowIfCancelled();
             Report(stage, percent, "== " + stage);
+        }
+
+        private void ThrowIfCancelled()
+        {
+            if (_cancelled) throw new OperationCanceledException("安装已取消。");
         }
 
         private void Report(string stage, int percent, string line)
@@ -112,10 +117,11 @@ namespace LingDa.Installer
             var output = new StringBuilder();
             try
             {
-                if (RunProcess("python", "--version", line => output.Append(line)) == 0 &&
-                    output.ToString().Trim().StartsWith("Python 3.11", StringComparison.Ordinal))
+                var found = RunProcess("python", "--version", line => output.Append(line)) == 0;
+                var version = output.ToString().Trim();
+                if (found && version.StartsWith("Python 3.11", StringComparison.Ordinal))
                 {
-                    Report(null, -1, "使用系统的 " + output.ToString().Trim());
+                    Report(null, -1, "使用系统的 " + version);
                     return "python";
                 }
             }
@@ -205,7 +211,6 @@ namespace LingDa.Installer
                 "-m pip install --upgrade --target \"" + Path.Combine(_runtimeDir, "site-packages") +
                 "\" -r \"" + Path.Combine(_installDir, "requirements.txt") + "\" --extra-index-url " + index,
                 line => Report(null, -1, line));
-            if (_cancelled) throw new OperationCanceledException("安装已取消。");
             if (code != 0) throw new Exception("依赖安装失败（pip 退出码 " + code + "）。");
             File.WriteAllText(deps, manifest.Deps);
         }
@@ -226,8 +231,7 @@ namespace LingDa.Installer
             dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
             dynamic link = shell.CreateShortcut(path);
             link.TargetPath = Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe");
-            link.Arguments = "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" +
-                             Path.Combine(_installDir, "launch.ps1") + "\"";
+            link.Arguments = MainWindow.LaunchArguments(_installDir);
             link.WorkingDirectory = _installDir;
             link.Save();
             Report(null, -1, "快捷方式 " + path);
@@ -268,7 +272,7 @@ namespace LingDa.Installer
                 process.ErrorDataReceived += forward;
                 lock (_lock)
                 {
-                    if (_cancelled) throw new OperationCanceledException("安装已取消。");
+                    ThrowIfCancelled();
                     process.Start();
                     _child = process;
                 }
@@ -276,6 +280,8 @@ namespace LingDa.Installer
                 process.BeginErrorReadLine();
                 process.WaitForExit();
                 lock (_lock) _child = null;
+                // A child killed by Cancel reports the cancel, not its exit code.
+                ThrowIfCancelled();
                 return process.ExitCode;
             }
         }

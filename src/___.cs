@@ -515,9 +515,7 @@ namespace LingDa.Installer
         {
             try
             {
-                var psi = new System.Diagnostics.ProcessStartInfo("powershell.exe",
-                    "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" +
-                    Path.Combine(_installDir, "launch.ps1") + "\"")
+                var psi = new System.Diagnostics.ProcessStartInfo("powershell.exe", LaunchArguments(_installDir))
                 {
                     WorkingDirectory = _installDir,
                     WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
@@ -526,6 +524,13 @@ namespace LingDa.Installer
                 System.Diagnostics.Process.Start(psi);
             }
             catch { }
+        }
+
+        /// <summary>The PowerShell arguments that start launch.ps1; the shortcuts use the same.</summary>
+        internal static string LaunchArguments(string installDir)
+        {
+            return "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" +
+                   Path.Combine(installDir, "launch.ps1") + "\"";
         }
     }
 
