@@ -98,13 +98,11 @@ namespace LingDa.Installer {
             catch {
             }
 
-            // 按用户的选择删除个人数据或运行环境的本地数据。
+            // 按用户的选择删除个人数据和运行环境的本地数据。
             if (dropPersonalData) {
-                // Only one of the two folders is deleted per run. When personal data is removed,
-                // the LingDa folder under LocalApplicationData stays even if the runtime was
-                // dropped.
                 Delete(dataDir);
-            } else if (dropRuntime) {
+            }
+            if (dropRuntime) {
                 Delete(Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "LingDa"));

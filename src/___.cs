@@ -18,7 +18,7 @@ namespace LingDa.Installer
         private readonly Button _cancel = new Button();
         private string _installDir;
         private string _runtimeDir;
-        private bool _useCuda = true;
+        private bool _useCuda = Gpu.HasNvidia();
         private bool _desktopShortcut = true;
         private int _step;
         private Installer _worker;
@@ -228,14 +228,14 @@ namespace LingDa.Installer
             _cudaBox = new CheckBox
             {
                 Text = "使用 NVIDIA 显卡加速（没有 N 卡请取消勾选）",
-                Checked = Gpu.HasNvidia(),
+                Checked = _useCuda,
                 AutoSize = true,
                 Location = Ui.ToPoint(0, 192),
             };
             _shortcutBox = new CheckBox
             {
                 Text = "在桌面创建快捷方式",
-                Checked = true,
+                Checked = _desktopShortcut,
                 AutoSize = true,
                 Location = Ui.ToPoint(0, 222),
             };
@@ -368,7 +368,9 @@ namespace LingDa.Installer
         private static bool IsUsable(string path)
         {
             // Any exception from GetFullPath, such as illegal characters, makes the path unusable.
-            try { return Path.IsPathRooted(Path.GetFullPath(path)); }
+            // A root that GetFullPath has to complete (none, or no drive letter) would depend on the
+            // current folder.
+            try { return Path.GetPathRoot(path).Length == Path.GetPathRoot(Path.GetFullPath(path)).Length; }
             catch { return false; }
         }
 
