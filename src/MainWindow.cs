@@ -96,8 +96,8 @@ namespace LingDa.Installer
         {
             var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             var inLocal = Path.Combine(local, "LingDa");
-            if (Disk.FreeGB(inLocal) >= 12) return inLocal;
-            var best = Disk.BestDriveFor(12);
+            if (Disk.FreeGB(inLocal) >= Product.RuntimeNeedGB) return inLocal;
+            var best = Disk.BestDriveFor(Product.RuntimeNeedGB);
             return best != null ? Path.Combine(best, "LingDa") : inLocal;
         }
 
@@ -303,7 +303,7 @@ namespace LingDa.Installer
         private void RefreshFree()
         {
             ShowFree(_installFree, _installBox.Text, 1, "程序本身只要几 MB");
-            ShowFree(_runtimeFree, _runtimeBox.Text, 12, "需要 " + 12 + " GB 以上");
+            ShowFree(_runtimeFree, _runtimeBox.Text, Product.RuntimeNeedGB, "需要 " + Product.RuntimeNeedGB + " GB 以上");
         }
 
         /// <summary>
@@ -344,9 +344,9 @@ namespace LingDa.Installer
                 Warn("位置必须是带盘符的完整路径，例如 D:\\LingDa。");
                 return false;
             }
-            if (Disk.FreeGB(_runtimeDir) < 12)
+            if (Disk.FreeGB(_runtimeDir) < Product.RuntimeNeedGB)
             {
-                Warn("运行环境所在盘空间不够，需要 " + 12 + " GB 以上。\r\n请换一个盘，或清理出空间后重试。");
+                Warn("运行环境所在盘空间不够，需要 " + Product.RuntimeNeedGB + " GB 以上。\r\n请换一个盘，或清理出空间后重试。");
                 return false;
             }
 
@@ -570,7 +570,7 @@ namespace LingDa.Installer
         /// 1.2 alone.
         /// </summary>
         private const int SslProtocolsTls13 = 12288;
-        private const string ExpectedLeafSha256 = "81333fa6fdd187593bbb326e408957e0d7409a333107925a052da4a67860a78f";
+        private const string ExpectedLeafSha256 = Product.CertPin;
 
         public static void Enable()
         {
