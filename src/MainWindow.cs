@@ -564,18 +564,13 @@ namespace LingDa.Installer
     /// </summary>
     internal static class Pinning
     {
-        /// <summary>
-        /// The .NET Framework 4.5 SecurityProtocolType enum has no TLS 1.3 member, so the value is
-        /// cast. The try in Enable drops it silently where the runtime rejects it, which leaves TLS
-        /// 1.2 alone.
-        /// </summary>
-        private const int SslProtocolsTls13 = 12288;
         private const string ExpectedLeafSha256 = Product.CertPin;
 
         public static void Enable()
         {
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-            try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)SslProtocolsTls13; } catch { }
+            // The try drops TLS 1.3 silently where the runtime rejects it, which leaves TLS 1.2 alone.
+            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13; } catch { }
             ServicePointManager.ServerCertificateValidationCallback = Check;
         }
 
